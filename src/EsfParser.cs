@@ -726,6 +726,13 @@ class EsfParser {
 			this.r.Close();
 		}
 	}
+
+	//close the file, as the finalizer would
+	public void Close() {
+		if (this.r != null)	{
+			this.r.Close();
+		}
+	}
 		
 	//Get the root node
 	public List<Node> GetChildren() {
@@ -912,6 +919,7 @@ class EsfParser {
 	public void UndoChangeValue(Value value) {
 		if (value.originalValue != null) {
 			value.value = value.originalValue;
+			value.originalValue = null;
 
 			//update all parents
 			EsfParser.Node node = value.parent;
