@@ -34,7 +34,7 @@ class MainForm : Form {
 		node.DropDownItems.Add("&Copy", null, this.OnCopy);
 		node.DropDownItems.Add("Undo c&opy", null, this.OnUndoCopy);
 		ToolStripMenuItem value = new ToolStripMenuItem("&Value");
-		value.DropDownItems.Add(new ToolStripMenuItem("&Edit", null, this.OnEdit, Keys.F2));
+		value.DropDownItems.Add("&Edit", null, this.OnEdit);
 		value.DropDownItems.Add("&Undo change", null, this.OnUndoChange);
 		this.menu.Items.AddRange(new ToolStripItem[] { file, node, value });
 
@@ -80,6 +80,7 @@ class MainForm : Form {
 		}
 		this.tree.Nodes.Clear();
 		this.list.Items.Clear();
+		this.pathLabel.Text = "";
 		this.filename = filename;
 
 		if (filename != null) {
@@ -246,7 +247,7 @@ class MainForm : Form {
 		if (this.parser.ChangeValue(e.Label, value)) {
 			item.Text = Show(value);
 		} else {
-			MessageBox.Show(this, "The value \"" + e.Label + "\" was not accepted for a " + value.type + " value.", "EsfEditor", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+			MessageBox.Show(this, "The value \"" + e.Label + "\" was not accepted as " + value.type + ".", "EsfEditor", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 		}
 	}
 
