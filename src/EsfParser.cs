@@ -722,12 +722,10 @@ class EsfParser {
 	}
 
 	~EsfParser() {
-		if (this.r != null)	{
-			this.r.Close();
-		}
+		this.Close();
 	}
 
-	//close the file, as the finalizer would
+	//close the file; the finalizer does it too
 	public void Close() {
 		if (this.r != null)	{
 			this.r.Close();

@@ -17,6 +17,7 @@ class MainForm : Form {
 	private ToolStripStatusLabel pathLabel = new ToolStripStatusLabel();
 	private ToolStripProgressBar progress = new ToolStripProgressBar();
 	private BackgroundWorker worker = new BackgroundWorker();
+	private const string filter = "ESF files (*.esf)|*.esf|All files (*.*)|*.*";
 
 	public MainForm(string filename) {
 		this.Text = "EsfEditor";
@@ -124,7 +125,7 @@ class MainForm : Form {
 			return;
 		}
 		using (OpenFileDialog dialog = new OpenFileDialog()) {
-			dialog.Filter = "ESF files (*.esf)|*.esf|All files (*.*)|*.*";
+			dialog.Filter = filter;
 			if (dialog.ShowDialog(this) == DialogResult.OK) {
 				this.LoadFile(dialog.FileName);
 			}
@@ -136,7 +137,7 @@ class MainForm : Form {
 			return;
 		}
 		using (SaveFileDialog dialog = new SaveFileDialog()) {
-			dialog.Filter = "ESF files (*.esf)|*.esf|All files (*.*)|*.*";
+			dialog.Filter = filter;
 			if (dialog.ShowDialog(this) == DialogResult.OK) {
 				this.StartSave(dialog.FileName);
 			}
@@ -254,8 +255,9 @@ class MainForm : Form {
 	private void OnUndoChange(object sender, EventArgs e) {
 		if (this.list.SelectedItems.Count > 0) {
 			ListViewItem item = this.list.SelectedItems[0];
-			this.parser.UndoChangeValue((EsfParser.Value)item.Tag);
-			item.Text = Show((EsfParser.Value)item.Tag);
+			EsfParser.Value value = (EsfParser.Value)item.Tag;
+			this.parser.UndoChangeValue(value);
+			item.Text = Show(value);
 		}
 	}
 
