@@ -96,6 +96,7 @@ class EsfParser {
 		//it will read every node value and write it to the new larger file
 		public virtual void SlowSave() {
 			this.originalValue = null;
+			this.offset = (uint)this.outer.w.BaseStream.Position;
 
 			this.outer.w.Write((byte)this.type);
 
@@ -330,6 +331,7 @@ class EsfParser {
 				this.outer.w.BaseStream.Seek(newEnd, SeekOrigin.Begin);
 			}
 
+			this.offset = newOffset;
 			this.isNew = 0;
 			this.isDeleted = 0;
 			this.containsChanges = 0;
@@ -344,12 +346,12 @@ class EsfParser {
 			foreach (EsfParser.Value value in this.values) {
 				switch (value.type) {
 					case EsfParser.ValueType.MultiNodes:
-						if (((EsfParser.MultiNodes)value).HasSizeChanged()) {
+						if (value.isDeleted > 0 || ((EsfParser.MultiNodes)value).HasSizeChanged()) {
 							return true;
 						}
 						break;
 					case EsfParser.ValueType.SingleNode:
-						if (((EsfParser.SingleNode)value).HasSizeChanged()) {
+						if (value.isDeleted > 0 || ((EsfParser.SingleNode)value).HasSizeChanged()) {
 							return true;
 						}
 						break;
@@ -440,6 +442,12 @@ class EsfParser {
 		}
 
 		public override void SlowSave() {
+			if (this.isDeleted > 0) {
+				return;
+			}
+
+			uint newOffset = (uint)this.outer.w.BaseStream.Position;
+
 			if (this.beenParsed == false) {
 				//unknown data, write as is
 				this.outer.r.BaseStream.Seek(this.offset + 4, SeekOrigin.Begin);
@@ -472,6 +480,7 @@ class EsfParser {
 				this.outer.w.BaseStream.Seek(end, SeekOrigin.Begin);
 			}
 
+			this.offset = newOffset;
 			this.isNew = 0;
 			this.isDeleted = 0;
 			this.containsChanges = 0;
@@ -543,6 +552,9 @@ class EsfParser {
 		}
 
 		public override void SlowSave() {
+			if (this.isDeleted > 0) {
+				return;
+			}
 
 			uint newOffset = (uint)this.outer.w.BaseStream.Position;
 			uint originalOffset = this.offset;
@@ -576,6 +588,7 @@ class EsfParser {
 				this.outer.w.BaseStream.Seek(newEnd, SeekOrigin.Begin);
 			}
 
+			this.offset = newOffset;
 			this.isNew = 0;
 			this.isDeleted = 0;
 			this.containsChanges = 0;
@@ -590,12 +603,12 @@ class EsfParser {
 			foreach (EsfParser.Value value in this.values) {
 				switch (value.type) {
 					case EsfParser.ValueType.MultiNodes:
-						if (((EsfParser.MultiNodes)value).HasSizeChanged()) {
+						if (value.isDeleted > 0 || ((EsfParser.MultiNodes)value).HasSizeChanged()) {
 							return true;
 						}
 						break;
 					case EsfParser.ValueType.SingleNode:
-						if (((EsfParser.SingleNode)value).HasSizeChanged()) {
+						if (value.isDeleted > 0 || ((EsfParser.SingleNode)value).HasSizeChanged()) {
 							return true;
 						}
 						break;
@@ -725,10 +738,13 @@ class EsfParser {
 		this.Close();
 	}
 
-	//close the file; the finalizer does it too
+	//close the files; the finalizer does it too
 	public void Close() {
 		if (this.r != null)	{
 			this.r.Close();
+		}
+		if (this.fs != null) {
+			this.fs.Close();
 		}
 	}
 		
@@ -1038,9 +1054,12 @@ class EsfParser {
 		if (this.root.HasSizeChanged() == false) {
 			this.w = new BinaryWriter(this.fs);
 			this.root.QuickSave();
+			this.w.Flush();
 		} else {
 			string temp = Path.GetTempFileName();
+			string original = this.filename;
 			SaveAs(temp, bw);
+			this.filename = original;
 
 			this.r.Close();
 			File.Delete(this.filename);
@@ -1105,6 +1124,7 @@ class EsfParser {
 
 		this.r.Close();
 		this.fs.Close();
+		this.filename = newFilename;
 
 		try	{
 			this.fs = File.Open(newFilename, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);

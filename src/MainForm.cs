@@ -162,7 +162,7 @@ class MainForm : Form {
 		}
 	}
 
-	//the parser's offsets point into the old layout, so the saved file is opened afresh
+	//the saved file is opened afresh, so deleted nodes leave the tree
 	private void OnSaved(object sender, RunWorkerCompletedEventArgs e) {
 		this.menu.Enabled = true;
 		this.progress.Value = 0;
@@ -265,9 +265,10 @@ class MainForm : Form {
 		return this.tree.SelectedNode != null ? (EsfParser.Node)this.tree.SelectedNode.Tag : null;
 	}
 
+	//the root is kept: a file without it can't be read
 	private void OnDelete(object sender, EventArgs e) {
 		EsfParser.Node node = this.SelectedNode();
-		if (node != null && node.isDeleted == 0) {
+		if (node != null && node.parent != null && node.isDeleted == 0) {
 			node.Delete();
 			this.ShowDeleted(this.tree.SelectedNode);
 		}

@@ -183,32 +183,51 @@ public class EsfParserTests : IDisposable {
 	[Fact]
 	public void SaveRewritesTheFileWhenAStringChangesLength() {
 		EsfParser parser = this.Open(this.path);
-		parser.ChangeValue("hello world", RootValues(parser)[1]);
+		Node unread = Children(parser)[0];
+		List<Value> values = parser.GetValues(unread.parent);
+		parser.ChangeValue("hello world", values[1]);
 		List<int> progress = new List<int>();
+		parser.Save(Worker(progress));
+
+		//the open parser follows the new layout: a node read now and a value read before
+		parser.GetChildren(unread);
+		parser.ChangeValue("outer", parser.GetValues(unread)[0]);
+		parser.ChangeValue("wade", values[2]);
 		parser.Save(Worker(progress));
 		parser.Close();
 
 		Assert.NotEmpty(progress);
 		parser = this.Open(this.path);
 		Node child = Children(parser)[0];
-		List<Value> values = parser.GetValues(child.parent);
-		Assert.Equal(new object[] { 42, "hello world", "wide" }, values.Take(3).Select(value => value.value));
+		values = parser.GetValues(child.parent);
+		Assert.Equal(new object[] { 42, "hello world", "wade" }, values.Take(3).Select(value => value.value));
 		Assert.Equal(new byte[] { 1, 2, 3 }, values[11].value);
 		parser.GetChildren(child);
-		Assert.Equal(new object[] { "inner", new byte[] { 4, 5 } }, parser.GetValues(child).Select(value => value.value));
+		Assert.Equal(new object[] { "outer", new byte[] { 4, 5 } }, parser.GetValues(child).Select(value => value.value));
 		parser.Close();
 		Assert.Equal(new[] { 1, 2 }, EntryIds(this.Open(this.path)));
 	}
 
 	[Fact]
-	public void SaveAsWritesTheChangeToTheNewFileOnly() {
+	public void SaveAsWritesTheNewFileAndLaterSavesGoThere() {
 		EsfParser parser = this.Open(this.path);
-		parser.ChangeValue("44", RootValues(parser)[0]);
+		List<Value> values = RootValues(parser);
+		parser.ChangeValue("44", values[0]);
 		parser.SaveAs(this.other, Worker(new List<int>()));
+
+		//later saves go to the new file, and a save as copies what a save before it wrote
+		parser.ChangeValue("hello world", values[1]);
+		parser.Save(Worker(new List<int>()));
+		parser.ChangeValue("45", values[0]);
+		parser.Save(Worker(new List<int>()));
+		string third = this.other + ".esf";
+		parser.SaveAs(third, Worker(new List<int>()));
 		parser.Close();
 
-		Assert.Equal(44, RootValues(this.Open(this.other))[0].value);
-		Assert.Equal(42, RootValues(this.Open(this.path))[0].value);
+		Assert.Equal(new object[] { 42, "hello" }, RootValues(this.Open(this.path)).Take(2).Select(value => value.value));
+		Assert.Equal(new object[] { 45, "hello world" }, RootValues(this.Open(this.other)).Take(2).Select(value => value.value));
+		Assert.Equal(new object[] { 45, "hello world" }, RootValues(this.Open(third)).Take(2).Select(value => value.value));
+		File.Delete(third);
 	}
 
 	[Fact]
@@ -224,6 +243,25 @@ public class EsfParserTests : IDisposable {
 		parser.Close();
 
 		Assert.Equal(new[] { 2 }, EntryIds(this.Open(this.path)));
+	}
+
+	[Fact]
+	public void DeletesANodeAndThenAWholeArray() {
+		EsfParser parser = this.Open(this.path);
+		Children(parser)[0].Delete();
+		parser.Save(Worker(new List<int>()));
+		parser.Close();
+
+		parser = this.Open(this.path);
+		List<Node> children = Children(parser);
+		Assert.Equal(new[] { "items" }, children.Select(node => node.name));
+		children[0].Delete();
+		parser.Save(Worker(new List<int>()));
+		parser.Close();
+
+		parser = this.Open(this.path);
+		Assert.Empty(Children(parser));
+		Assert.Equal(12, parser.GetValues(parser.GetChildren()[0]).Count);
 	}
 
 	[Fact]
