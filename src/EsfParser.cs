@@ -102,13 +102,11 @@ class EsfParser {
 
 			switch (this.type) {
 					case EsfParser.ValueType.Ascii:
-						int len = ((string)this.value).Length;
-						this.outer.w.Write((ushort)len);
+						this.outer.w.Write((ushort)((string)this.value).Length);
 						this.outer.w.Write(Encoding.ASCII.GetBytes((string)this.value));
 						break;
 					case  EsfParser.ValueType.UTF16:
-						int len2 = ((string)this.value).Length;
-						this.outer.w.Write((ushort)len2);
+						this.outer.w.Write((ushort)((string)this.value).Length);
 						this.outer.w.Write(Encoding.Unicode.GetBytes((string)this.value));
 						break;
 					case EsfParser.ValueType.Binary4D:
@@ -1146,15 +1144,12 @@ class EsfParser {
 			backgroundWorker.ReportProgress(this.percentageDone);
 		}
 
-		Value value;	
-
 		while (this.r.BaseStream.Position < endOffsetSource) {
 			long difference = this.w.BaseStream.Position - this.r.BaseStream.Position;
-			value = new Value();
-			value.type = (ValueType)this.r.ReadByte();
-			this.w.Write((byte)value.type);
+			ValueType type = (ValueType)this.r.ReadByte();
+			this.w.Write((byte)type);
 		
-			switch (value.type) {
+			switch (type) {
 				case ValueType.Binary41:
 				case ValueType.Binary42:
 				case ValueType.Binary43:
