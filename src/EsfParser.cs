@@ -873,7 +873,7 @@ class EsfParser {
 				break;
 			case ValueType.Ascii:
 				ushort len = this.r.ReadUInt16();
-				Result.value = ASCIIEncoding.ASCII.GetString(this.r.ReadBytes(len));
+				Result.value = Encoding.ASCII.GetString(this.r.ReadBytes(len));
 				break;
 			case ValueType.Boolean:
 				Result.value = this.r.ReadBoolean();
@@ -919,7 +919,7 @@ class EsfParser {
 				break;
 			case ValueType.UTF16:
 				ushort doublelen = this.r.ReadUInt16();
-				Result.value = ASCIIEncoding.Unicode.GetString(this.r.ReadBytes(doublelen*2));
+				Result.value = Encoding.Unicode.GetString(this.r.ReadBytes(doublelen*2));
 				break;
 			default:
 				throw new Exception("Unsupported value type: " + (byte)type + " at: " + Convert.ToString(Result.offset, 16));
@@ -966,7 +966,7 @@ class EsfParser {
 				case ValueType.Binary4D:
 					throw new FormatException("Can't edit binary data in a listview");
 				case ValueType.Ascii:
-					if (ASCIIEncoding.ASCII.GetString(Encoding.ASCII.GetBytes(newValue)) != newValue) {
+					if (Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(newValue)) != newValue) {
 						throw new FormatException("ASCII string can't contain extended characters");
 					}
 					value.value = newValue;
